@@ -1,0 +1,28 @@
+/*
+ * Code-behind for the removal confirmation: the constructor loads the markup, whose two buttons
+ * call the handlers below to close the dialog with a result.
+ */
+using Avalonia.Interactivity;
+using Speckle.Manager.Views.Windows.Dialogs;
+namespace Speckle.Manager.Views.Dialogs;
+public class RemoveAccountDialog : DialogUserControl
+{
+    public string Email { get; set; }
+    public string Server { get; set; }
+
+    public RemoveAccountDialog()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+    }
+
+    /// <summary>
+    /// Close passes true when removal is confirmed, and false for Cancel.
+    /// </summary>
+    public void Remove_Click(object sender, RoutedEventArgs e) => Close(true);
+    public void Close_Click(object sender, RoutedEventArgs e) => Close(false);
+}
