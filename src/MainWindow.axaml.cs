@@ -46,7 +46,7 @@ namespace Speckle.Manager
       {
         CornerRadius = new CornerRadius( 20 ),
         MaxItems = 3,
-        Classes = new Classes( "BottomStretch" )
+        Classes = { "BottomStretch" }
       };
     }
 
@@ -66,7 +66,7 @@ namespace Speckle.Manager
         Hide();
     }
 
-    protected override void OnClosing( System.ComponentModel.CancelEventArgs e )
+    protected override void OnClosing( WindowClosingEventArgs e )
     {
       Hide();
       // Cancelling turns every close request into a hide, so the same window instance can be shown

@@ -18,7 +18,6 @@ using Avalonia.Threading;
 using DesktopNotifications;
 using Material.Dialog;
 using Material.Dialog.Icons;
-using Mixpanel;
 using NetSparkleUpdater.Events;
 using NuGet.Versioning;
 using Polly;
@@ -28,7 +27,6 @@ using Serilog;
 using Serilog.Context;
 using Speckle.Core.Api;
 using Speckle.Manager.Models;
-using Speckle.Manager.Models.Extensions;
 using Speckle.Manager.Views.Dialogs;
 using Speckle.Manager.Views.Windows.Dialogs;
 using Architecture = Speckle.Core.Api.Architecture;
@@ -90,7 +88,7 @@ namespace Speckle.Manager.ViewModels
 
     public string TutorialLink => "https://docs.example/tag/" + Slug + "/";
 
-    public ReactiveCommand<Unit, Unit> GoBack => MainViewModel.RouterInstance.NavigateBack;
+    public ReactiveCommand<Unit, IRoutableViewModel> GoBack => MainViewModel.RouterInstance.NavigateBack;
 
     private CancellationTokenSource _cancellationTokenSource { get; set; }
 

@@ -24,6 +24,7 @@ using DynamicData;
 using DynamicData.Binding;
 using Avalonia.Metadata;
 using Avalonia.Threading;
+using Avalonia.ReactiveUI;
 using Polly;
 
 using Speckle.Core.Api;

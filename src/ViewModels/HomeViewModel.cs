@@ -15,6 +15,8 @@ using ReactiveUI;
 using Serilog;
 using Speckle.Core.Helpers;
 using Speckle.Manager.Models;
+using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Speckle.Manager.ViewModels;
 
@@ -232,7 +234,7 @@ public class HomeViewModel : ViewModelBase, IRoutableViewModel
 
       if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
       {
-        _notificationManager = AvaloniaLocator.Current.GetService<INotificationManager>();
+        _notificationManager = Locator.Current.GetService<INotificationManager>();
         if (_notificationManager != null)
         {
           _notificationManager.NotificationActivated += OnNotificationActivated;

@@ -19,7 +19,7 @@ public class MainViewModel : ViewModelBase, IScreen
   internal static MainViewModel Instance { get; private set; }
   public RoutingState Router { get; private set; }
   public static RoutingState RouterInstance { get; private set; }
-  public ReactiveCommand<Unit, Unit> GoBack => Router.NavigateBack;
+  public ReactiveCommand<Unit, IRoutableViewModel> GoBack => Router.NavigateBack;
 
   public string Filename { get; set; }
 

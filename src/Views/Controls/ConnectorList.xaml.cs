@@ -14,11 +14,11 @@ namespace Speckle.Manager.Views.Controls;
 public class ConnectorList : UserControl
 {
   /// <summary>
-  /// Reuses the Items property already registered by ItemsControl instead of registering a new one,
-  /// with this control's own field as the backing store.
+  /// Registers this control's own Items property, with this control's own field as the backing
+  /// store.
   /// </summary>
   public static readonly DirectProperty<ConnectorList, IEnumerable> ItemsProperty =
-    ItemsControl.ItemsProperty.AddOwner<ConnectorList>(o => o.Items, (o, v) => o.Items = v);
+    AvaloniaProperty.RegisterDirect<ConnectorList, IEnumerable>(nameof(Items), o => o.Items, (o, v) => o.Items = v);
 
   /// <summary>
   /// Starts as an empty list rather than null, so the template has a collection to bind to before a

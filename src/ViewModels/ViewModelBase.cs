@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace Speckle.Manager.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}

@@ -1,0 +1,17 @@
+// Stand-in for the NetSparkleUpdater package: the result of an update check.
+using NetSparkleUpdater.Enums;
+
+namespace NetSparkleUpdater;
+
+public class UpdateInfo
+{
+  public UpdateInfo(UpdateStatus status, List<AppCastItem>? updates = null)
+  {
+    Status = status;
+    Updates = updates ?? new List<AppCastItem>();
+  }
+
+  public UpdateStatus Status { get; set; }
+  /// <summary>The releases newer than the running app, newest first.</summary>
+  public List<AppCastItem> Updates { get; set; }
+}

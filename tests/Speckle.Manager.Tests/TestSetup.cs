@@ -1,0 +1,89 @@
+/*
+ * Test set-up shared by every test: a headless Avalonia session running the app's own App, the
+ * user folders moved to a temporary folder, and the stand-in server's content served from a
+ * temporary copy of stubs/server on a loopback port that STANDIN_SERVER points at.
+ */
+using System.Net;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.ReactiveUI;
+using Speckle.Manager.Tests;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Speckle.Manager.Tests;
+
+public static class TestApp
+{
+  public static AppBuilder BuildAvaloniaApp() =>
+    AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
+}
+
+public static class TestServer
+{
+  public static string Home { get; private set; }
+  public static string Root { get; private set; }
+  public static string Url { get; private set; }
+
+  [ModuleInitializer]
+  internal static void Start()
+  {
+    Home = Directory.CreateTempSubdirectory("manager-tests").FullName;
+    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+    Root = Path.Combine(Home, "server");
+    Reset();
+    var listener = new HttpListener();
+    for (var port = 18765; ; port++)
+    {
+      Url = $"http://127.0.0.1:{port}";
+      listener.Prefixes.Clear();
+      listener.Prefixes.Add(Url + "/");
+      try { listener.Start(); break; }
+      catch (HttpListenerException) { listener = new HttpListener(); }
+    }
+    Environment.SetEnvironmentVariable("STANDIN_SERVER", Url);
+    Task.Run(() => Serve(listener));
+  }
+
+  /// <summary>Puts back a fresh copy of stubs/server and an empty user folder.</summary>
+  public static void Reset()
+  {
+    if (Directory.Exists(Root)) Directory.Delete(Root, true);
+    var source = Path.Combine(RepoRoot(), "stubs", "server");
+    foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+    {
+      var target = Path.Combine(Root, Path.GetRelativePath(source, file));
+      Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+      File.Copy(file, target);
+    }
+    var config = Path.Combine(Home, "config");
+    if (Directory.Exists(config)) Directory.Delete(config, true);
+  }
+
+  public static string RepoRoot([CallerFilePath] string path = "") =>
+    Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, "..", ".."));
+
+  private static async Task Serve(HttpListener listener)
+  {
+    while (true)
+    {
+      var context = await listener.GetContextAsync();
+      var path = Path.Combine(Root, Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).TrimStart('/'));
+      if (Directory.Exists(path)) path = Path.Combine(path, "index.html");
+      try
+      {
+        var bytes = await File.ReadAllBytesAsync(path);
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes);
+      }
+      catch (IOException)
+      {
+        context.Response.StatusCode = 404;
+      }
+      context.Response.Close();
+    }
+  }
+}
