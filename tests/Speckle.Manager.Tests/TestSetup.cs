@@ -4,8 +4,10 @@
  * temporary copy of stubs/server on a loopback port that STANDIN_SERVER points at.
  */
 using System.Net;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using Speckle.Manager.Tests;
@@ -18,8 +20,32 @@ namespace Speckle.Manager.Tests;
 
 public static class TestApp
 {
-  public static AppBuilder BuildAvaloniaApp() =>
-    AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
+  /// <summary>Each test's app gets a new desktop lifetime, as Program gives the app one.</summary>
+  public static AppBuilder BuildAvaloniaApp()
+  {
+    AppBuilder builder = null!;
+    var lifetime = typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+    builder = AppBuilder.Configure(() =>
+    {
+      lifetime.SetValue(builder, new TestLifetime());
+      return new App();
+    }).UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
+    return builder;
+  }
+
+  /// <summary>The desktop lifetime that each test's app runs on, as Program gives it one.</summary>
+  public static TestLifetime Desktop => (TestLifetime)Application.Current!.ApplicationLifetime!;
+}
+
+/// <summary>The desktop lifetime, but Shutdown is recorded: the real one also stops the dispatcher
+/// that every test runs on.</summary>
+public class TestLifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime, IControlledApplicationLifetime
+{
+  public bool ShutDown { get; private set; }
+
+  public TestLifetime() => Args = Array.Empty<string>();
+
+  public new void Shutdown(int exitCode = 0) => ShutDown = true;
 }
 
 public static class TestServer
