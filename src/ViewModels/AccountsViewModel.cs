@@ -139,7 +139,7 @@ public class AccountsViewModel : ViewModelBase
   /// Replace the default account
   /// </summary>
   /// <param name="id">Account id</param>
-  private void MakeDefaultAccountCommand(string id)
+  internal void MakeDefaultAccountCommand(string id)
   {
     AccountManager.ChangeDefaultAccount(id);
     // Not awaited, so the default change returns before the reload finishes.
@@ -149,7 +149,7 @@ public class AccountsViewModel : ViewModelBase
   /// <summary>
   /// Add another Account command
   /// </summary>
-  private async void AddAccountCommand()
+  internal async void AddAccountCommand()
   {
     Log.Debug("Account add clicked");
 
@@ -269,7 +269,7 @@ public class AccountsViewModel : ViewModelBase
     }
   }
 
-  private async Task ShowUpgradeDialogCommand(string id)
+  internal async Task ShowUpgradeDialogCommand(string id)
   {
     if (!await AccountUpgradeUtils.ShowUpgradeDialog(id))
     {
@@ -292,7 +292,7 @@ public class AccountsViewModel : ViewModelBase
     }
   }
 
-  private async Task ShowRemoveAccountDialogCommand(string id)
+  internal async Task ShowRemoveAccountDialogCommand(string id)
   {
     AccountViewModel account = Accounts.FirstOrDefault(acc => acc.Account.id == id);
     // The dialog is given the account's email and server URL, and the account is removed only when
@@ -303,7 +303,7 @@ public class AccountsViewModel : ViewModelBase
     }
   }
 
-  private void LearnMoreAboutUpgradeCommand()
+  internal void LearnMoreAboutUpgradeCommand()
   {
     AccountUpgradeUtils.LearnMoreAboutUpgradeCommand();
   }

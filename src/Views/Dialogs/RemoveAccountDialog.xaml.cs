@@ -8,7 +8,7 @@ namespace Speckle.Manager.Views.Dialogs;
 public class RemoveAccountDialog : DialogUserControl
 {
     public string Email { get; set; }
-    public string Server { get; set; }
+    public string ServerUrl { get; set; }
 
     public RemoveAccountDialog()
     {
