@@ -666,7 +666,7 @@ public class HomeViewModel : ViewModelBase, IRoutableViewModel
     ValueFullScreenProgress = 0;
   }
 
-  private void CancelUpdate()
+  public void CancelUpdate()
   {
     Logger.Information("Update cancelled");
     _sparkle.CancelFileDownload();
