@@ -506,8 +506,9 @@ namespace Speckle.Manager.ViewModels
       Logger.Information("No valid version found in {versionFile}.", path);
     }
 
-    public async Task InstallCommand(VersionViewModel version = null)
+    public async Task InstallCommand(object parameter = null)
     {
+      var version = parameter as VersionViewModel;
       _cancellationTokenSource = new CancellationTokenSource();
 
       if (await IsProcessRunning())
@@ -614,8 +615,9 @@ namespace Speckle.Manager.ViewModels
       Analytics.TrackEvent("Connector Remove", new Dictionary<string, object>() { { "name", Slug } });
     }
 
-    public async void DeleteCommand(VersionViewModel version)
+    public async void DeleteCommand(object parameter)
     {
+      var version = (VersionViewModel)parameter;
       var result = 0;
       await Dispatcher.UIThread.InvokeAsync(async () =>
       {

@@ -52,7 +52,7 @@ namespace Speckle.Manager.ViewModels
       get => _searchQuery;
       set
       {
-        if (_oldSearchQuery == value)
+        if (_searchQuery == value)
           return;
         _oldSearchQuery = _searchQuery;
         this.RaiseAndSetIfChanged(ref _searchQuery, value);
@@ -517,7 +517,7 @@ namespace Speckle.Manager.ViewModels
       return false;
     }
 
-    private void UpdateAllCommand()
+    public void UpdateAllCommand()
     {
       Analytics.TrackEvent("Manager Update All");
       // Counts down, so if an install makes its item leave the collection, the indices still to be
