@@ -31,11 +31,16 @@ public class ConnectorTests
     }
   }
 
-  /// <summary>The app's window and view models (the refresh timer stopped); load fetches the feed.</summary>
+  static void StopRefreshTimer(MainViewModel main) =>
+    ((Timer)typeof(MainViewModel).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!).Dispose();
+
+  /// <summary>The app's window and view models, with no timed refresh (a previous test's included);
+  /// load fetches the feed.</summary>
   static async Task<(MainWindow, ConnectorsViewModel)> Start(bool show = true, bool load = true)
   {
+    if (MainViewModel.Instance != null) StopRefreshTimer(MainViewModel.Instance);
     var main = new MainViewModel();
-    ((Timer)typeof(MainViewModel).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!).Dispose();
+    StopRefreshTimer(main);
     var window = new MainWindow { DataContext = main };
     HomeViewModel.Instance.SelectedTab = 1;
     if (show) window.Show();
@@ -43,7 +48,7 @@ public class ConnectorTests
     if (load)
     {
       await vm.GetConnectors();
-      await Until(() => vm.AvailableConnectors.Count == 3);
+      await Until(() => vm.AvailableConnectors.Count == 3 && vm.SuggestedConnectors.Count == 1 && vm.UnavailableConnectors.Count == 2);
     }
     return (window, vm);
   }
@@ -139,8 +144,7 @@ public class ConnectorTests
 
     var clear = await ListButton(window, b => ToolTip.GetTip(b) as string == "Clear");
     clear.Command.Execute(null);
-    await Until(() => vm.AvailableConnectors.Count == 3 && vm.UnavailableConnectors.Count == 2);
-    Assert.Single(vm.SuggestedConnectors);
+    await Until(() => vm.AvailableConnectors.Count == 3 && vm.UnavailableConnectors.Count == 2 && vm.SuggestedConnectors.Count == 1);
     Assert.Equal("", search.Text);
   }
 
@@ -191,9 +195,11 @@ public class ConnectorTests
     (await ListButton(window, b => b.DataContext == sketcher && b.Content as string == "Install")).Command.Execute(null);
     await Notified(window, "Connector for Sketcher was not installed.");
 
-    sketcher.CancelOperationCommand();
+    sketcher.InProgress = true; // as the Windows and macOS installs set it
+    await Until(() => vm.InProgressConnectors.Count == 1);
+    (await ListButton(window, b => b.DataContext == sketcher && b.Content as string == "Cancel" && b.IsEffectivelyVisible)).Command.Execute(null);
     await Notified(window, "Connector for Sketcher might have not been installed or uninstalled correctly");
-    Assert.False(sketcher.InProgress);
+    await Until(() => vm.SuggestedConnectors.Count == 1 && vm.InProgressConnectors.Count == 0);
 
     var main = MainViewModel.Instance;
     Get(vm, "animator").InstallCommand();
@@ -232,7 +238,7 @@ public class ConnectorTests
     var (window, vm) = await Start(load: false);
 
     vm.GetCachedConnectors();
-    await Until(() => vm.UpdatableConnectors.Count == 1);
+    await Until(() => vm.UpdatableConnectors.Count == 1 && vm.InstalledConnectors.Count == 2);
     Assert.Equal(new[] { "modeler", "sketcher" }, Slugs(vm.InstalledConnectors));
     Assert.Equal("planner", vm.UpdatableConnectors[0].Slug);
     Assert.True(vm.ShowConnectorsVersionWarning);
@@ -244,9 +250,7 @@ public class ConnectorTests
     await Notified(window, "Connector for Sketcher was not removed.");
 
     await vm.GetConnectors();
-    await Until(() => vm.AvailableConnectors.Count == 3);
-    Assert.Empty(vm.InstalledConnectors);
-    Assert.Empty(vm.UpdatableConnectors);
+    await Until(() => vm.AvailableConnectors.Count == 3 && vm.InstalledConnectors.Count + vm.UpdatableConnectors.Count == 0);
   }
 
   [AvaloniaTheory]
