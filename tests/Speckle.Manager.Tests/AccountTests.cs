@@ -41,6 +41,7 @@ public class AccountTests
     File.WriteAllText(AccountManager.AccountsFilePath,
       JsonSerializer.Serialize(new[] { Acc("old", Old, true, New), Acc("other", Other, false) }));
     var window = new MainWindow { DataContext = new MainViewModel() };
+    TestServer.StopRefreshTimer(MainViewModel.Instance);
     window.Show();
     var accounts = HomeViewModel.Instance.Accounts;
     await accounts.GetAccounts();

@@ -31,16 +31,13 @@ public class ConnectorTests
     }
   }
 
-  static void StopRefreshTimer(MainViewModel main) =>
-    ((Timer)typeof(MainViewModel).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!).Dispose();
-
   /// <summary>The app's window and view models, with no timed refresh (a previous test's included);
   /// load fetches the feed.</summary>
   static async Task<(MainWindow, ConnectorsViewModel)> Start(bool show = true, bool load = true)
   {
-    if (MainViewModel.Instance != null) StopRefreshTimer(MainViewModel.Instance);
+    if (MainViewModel.Instance != null) TestServer.StopRefreshTimer(MainViewModel.Instance);
     var main = new MainViewModel();
-    StopRefreshTimer(main);
+    TestServer.StopRefreshTimer(main);
     var window = new MainWindow { DataContext = main };
     HomeViewModel.Instance.SelectedTab = 1;
     if (show) window.Show();

@@ -22,6 +22,7 @@ public class StartTests
     var desktop = TestApp.Desktop;
     desktop.Args = args;
     Application.Current!.OnFrameworkInitializationCompleted();
+    TestServer.StopRefreshTimer(MainViewModel.Instance);
     return desktop;
   }
 
@@ -77,9 +78,11 @@ public class StartTests
   {
     TestServer.Reset();
     var window = Start().MainWindow!;
-    new NamedPipeService().StartListeningForMessage();
+    // As in the program: the running copy listens from its start, before the UI thread exists; the
+    // second launch is another process.
+    await Task.Run(() => new NamedPipeService().StartListeningForMessage());
 
-    await new NamedPipeService().SendMessageAndQuit(new[] { "x?add_server_account=http://127.0.0.1:8765/" });
+    await Task.Run(() => new NamedPipeService().SendMessageAndQuit(new[] { "x?add_server_account=http://127.0.0.1:8765/" }));
 
     await WaitFor(() => AccountManager.GetAccounts().Any(a => a.serverInfo.url == "http://127.0.0.1:8765"));
     Assert.True(window.IsVisible);

@@ -11,6 +11,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using Speckle.Manager.Tests;
+using Speckle.Manager.ViewModels;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
@@ -74,9 +75,16 @@ public static class TestServer
     Task.Run(() => Serve(listener));
   }
 
-  /// <summary>Puts back a fresh copy of stubs/server and an empty user folder.</summary>
+  /// <summary>Stops the hourly refresh that a MainViewModel starts 3 s after it is made, so that it
+  /// does not run into a later test.</summary>
+  public static void StopRefreshTimer(MainViewModel main) =>
+    ((Timer)typeof(MainViewModel).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!).Dispose();
+
+  /// <summary>Puts back a fresh copy of stubs/server and an empty user folder, and stops the refresh
+  /// of the window that the test's app started with.</summary>
   public static void Reset()
   {
+    if (MainViewModel.Instance != null) StopRefreshTimer(MainViewModel.Instance);
     if (Directory.Exists(Root)) Directory.Delete(Root, true);
     var source = Path.Combine(RepoRoot(), "stubs", "server");
     foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
