@@ -58,7 +58,7 @@ internal class NamedPipeService
       using (StreamReader sr = new StreamReader(pipeClient))
       {
         string? line;
-        while ((line = sr.ReadLine()) != null)
+        while ((line = ReadLine(sr)) != null)
         {
           if (line.StartsWith("SYNC:") && AppViewModel.Instance != null)
           {
@@ -76,5 +76,22 @@ internal class NamedPipeService
     // Once the writer closes its end, ReadLine returns null, and calling this again reconnects so
     // the next launch's message is read too.
     StartListeningForMessage();
+  }
+
+  /// <summary>
+  /// Reads a line, or null once the writer has gone: on Unix a reconnection made while the last
+  /// launch is closing its end is reset rather than refused.
+  /// </summary>
+  private static string? ReadLine(StreamReader reader)
+  {
+    try
+    {
+      return reader.ReadLine();
+    }
+    catch (IOException e)
+    {
+      Log.Debug(e, "Pipe reset while reading a message");
+      return null;
+    }
   }
 }
