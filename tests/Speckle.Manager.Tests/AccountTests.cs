@@ -46,18 +46,8 @@ public class AccountTests
     var accounts = HomeViewModel.Instance.Accounts;
     await accounts.GetAccounts();
     HomeViewModel.Instance.SelectedTab = 2;
-    await Until(() => window.GetVisualDescendants().OfType<AccountsView>().Any());
+    await TestServer.Until(() => window.GetVisualDescendants().OfType<AccountsView>().Any());
     return (window, accounts);
-  }
-
-  static async Task Until(Func<bool> condition)
-  {
-    for (var i = 0; i < 200 && !condition(); i++)
-    {
-      Dispatcher.UIThread.RunJobs();
-      await Task.Delay(50);
-    }
-    Assert.True(condition());
   }
 
   static T Item<T>(MainWindow window, string name, string url = null) where T : Control
@@ -97,7 +87,7 @@ public class AccountTests
 
     Click(window, "makeDefault", Other);
 
-    await Until(() => Item<TextBlock>(window, "defaultMark", Other).IsVisible);
+    await TestServer.Until(() => Item<TextBlock>(window, "defaultMark", Other).IsVisible);
     Assert.False(Item<TextBlock>(window, "defaultMark", Old).IsVisible);
     Assert.Equal(Other, AccountManager.GetDefaultServerUrl());
   }
@@ -119,7 +109,7 @@ public class AccountTests
     Click(window, "remove", Old);
     ((RemoveAccountDialog)Dialog).Remove_Click(null, null);
 
-    await Until(() => accounts.Accounts.Count == 1);
+    await TestServer.Until(() => accounts.Accounts.Count == 1);
     Assert.Equal(Other, Assert.Single(AccountManager.GetAccounts()).serverInfo.url);
   }
 
@@ -135,7 +125,7 @@ public class AccountTests
     url.Text = Link + "/";
     dialog.Add_Click(null, null);
 
-    await Until(() => Notified(window, "Account added"));
+    await TestServer.Until(() => Notified(window, "Account added"));
     Assert.Contains(accounts.Accounts, a => a.ServerUrl == Link && a.Email == "u@x");
     Assert.False(accounts.InProgress);
   }
@@ -146,7 +136,7 @@ public class AccountTests
     var (window, accounts) = await Start();
 
     accounts.LaunchAccountFlow("not a url");
-    await Until(() => Notified(window, "Error"));
+    await TestServer.Until(() => Notified(window, "Error"));
     Assert.Contains(window.GetVisualDescendants().OfType<NotificationCard>(),
       c => (c.Content as NotificationViewModel)?.Message == "Invalid URL: not a url");
 
@@ -170,7 +160,7 @@ public class AccountTests
     Click(window, "upgrade", Old);
     Assert.IsType<UpgradeAccountDialog>(Dialog).Add_Click(null, null);
 
-    await Until(() => accounts.Accounts.Count == 3);
+    await TestServer.Until(() => accounts.Accounts.Count == 3);
     Assert.Contains(accounts.Accounts, a => a.ServerUrl == New && a.Email == "u@x");
     var old = accounts.Accounts.Single(a => a.ServerUrl == Old);
     Assert.True(old.IsDeletable);
@@ -193,7 +183,7 @@ public class AccountTests
     try
     {
       Click(window, "learnMore", Old);
-      await Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() != "");
+      await TestServer.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() != "");
     }
     finally
     {
@@ -211,7 +201,7 @@ public class AccountTests
     HomeViewModel.Instance.AddAccountFromServer($"x?add_server_account={Link}/");
 
     Assert.Equal(2, HomeViewModel.Instance.SelectedTab);
-    await Until(() => accounts.Accounts.Any(a => a.ServerUrl == Link));
+    await TestServer.Until(() => accounts.Accounts.Any(a => a.ServerUrl == Link));
   }
 
   [Theory]

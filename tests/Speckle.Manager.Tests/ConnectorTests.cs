@@ -20,17 +20,6 @@ namespace Speckle.Manager.Tests;
 
 public class ConnectorTests
 {
-  static async Task Until(Func<bool> condition)
-  {
-    var end = DateTime.Now.AddSeconds(20);
-    while (!condition())
-    {
-      Assert.True(DateTime.Now < end, "timed out");
-      Dispatcher.UIThread.RunJobs();
-      await Task.Delay(50);
-    }
-  }
-
   /// <summary>The app's window and view models, with no timed refresh (a previous test's included);
   /// load fetches the feed.</summary>
   static async Task<(MainWindow, ConnectorsViewModel)> Start(bool show = true, bool load = true)
@@ -45,7 +34,7 @@ public class ConnectorTests
     if (load)
     {
       await vm.GetConnectors();
-      await Until(() => vm.AvailableConnectors.Count == 3 && vm.SuggestedConnectors.Count == 1 && vm.UnavailableConnectors.Count == 2);
+      await TestServer.Until(() => vm.AvailableConnectors.Count == 3 && vm.SuggestedConnectors.Count == 1 && vm.UnavailableConnectors.Count == 2);
     }
     return (window, vm);
   }
@@ -56,12 +45,12 @@ public class ConnectorTests
 
   static async Task<Button> ListButton(Window w, Func<Button, bool> match)
   {
-    await Until(() => w.GetVisualDescendants().OfType<Button>().Any(match));
+    await TestServer.Until(() => w.GetVisualDescendants().OfType<Button>().Any(match));
     return w.GetVisualDescendants().OfType<Button>().First(match);
   }
 
   static async Task Notified(Window w, string message) =>
-    await Until(() => w.GetVisualDescendants().OfType<NotificationCard>()
+    await TestServer.Until(() => w.GetVisualDescendants().OfType<NotificationCard>()
       .Any(n => (n.Content as NotificationViewModel)?.Message == message));
 
   static ConnectorViewModel Cached(string slug, string version, string latest) =>
@@ -84,10 +73,10 @@ public class ConnectorTests
     Assert.Equal(new[] { "drafter", "surveyor" }, Slugs(vm.UnavailableConnectors));
     Assert.Empty(vm.InstalledConnectors);
     Assert.False(vm.ShowConnectorsVersionWarning);
-    await Until(() => File.Exists(Get(vm, "sketcher").ImagePath));
+    await TestServer.Until(() => File.Exists(Get(vm, "sketcher").ImagePath));
 
     Dictionary<string, int> lists = null;
-    await Until(() => (lists = window.GetVisualDescendants().OfType<Views.Controls.ConnectorList>().Where(l => l.IsVisible)
+    await TestServer.Until(() => (lists = window.GetVisualDescendants().OfType<Views.Controls.ConnectorList>().Where(l => l.IsVisible)
       .ToDictionary(l => l.SectionName, l => l.Items.Cast<object>().Count())).Count == 3);
     Assert.Equal(new Dictionary<string, int> { ["SUGGESTED FOR YOU"] = 1, ["AVAILABLE"] = 3, ["OTHERS - not available on Manager"] = 2 }, lists);
     Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Latest: 2.13.2");
@@ -136,12 +125,12 @@ public class ConnectorTests
 
     search.Text = "AN";
     Assert.Equal("AN", vm.SearchQuery);
-    await Until(() => vm.AvailableConnectors.Count == 2 && vm.SuggestedConnectors.Count + vm.UnavailableConnectors.Count == 0);
+    await TestServer.Until(() => vm.AvailableConnectors.Count == 2 && vm.SuggestedConnectors.Count + vm.UnavailableConnectors.Count == 0);
     Assert.Equal(new[] { "animator", "planner" }, Slugs(vm.AvailableConnectors));
 
     var clear = await ListButton(window, b => ToolTip.GetTip(b) as string == "Clear");
     clear.Command.Execute(null);
-    await Until(() => vm.AvailableConnectors.Count == 3 && vm.UnavailableConnectors.Count == 2 && vm.SuggestedConnectors.Count == 1);
+    await TestServer.Until(() => vm.AvailableConnectors.Count == 3 && vm.UnavailableConnectors.Count == 2 && vm.SuggestedConnectors.Count == 1);
     Assert.Equal("", search.Text);
   }
 
@@ -193,14 +182,14 @@ public class ConnectorTests
     await Notified(window, "Connector for Sketcher was not installed.");
 
     sketcher.InProgress = true; // as the Windows and macOS installs set it
-    await Until(() => vm.InProgressConnectors.Count == 1);
+    await TestServer.Until(() => vm.InProgressConnectors.Count == 1);
     (await ListButton(window, b => b.DataContext == sketcher && b.Content as string == "Cancel" && b.IsEffectivelyVisible)).Command.Execute(null);
     await Notified(window, "Connector for Sketcher might have not been installed or uninstalled correctly");
-    await Until(() => vm.SuggestedConnectors.Count == 1 && vm.InProgressConnectors.Count == 0);
+    await TestServer.Until(() => vm.SuggestedConnectors.Count == 1 && vm.InProgressConnectors.Count == 0);
 
     var main = MainViewModel.Instance;
     Get(vm, "animator").InstallCommand();
-    await Until(() => main.DialogBody is Dialog);
+    await TestServer.Until(() => main.DialogBody is Dialog);
     Assert.Equal("No stable versions available for Animator yet", main.DialogBody.FindControl<TextBlock>("title").Text);
   }
 
@@ -235,7 +224,7 @@ public class ConnectorTests
     var (window, vm) = await Start(load: false);
 
     vm.GetCachedConnectors();
-    await Until(() => vm.UpdatableConnectors.Count == 1 && vm.InstalledConnectors.Count == 2);
+    await TestServer.Until(() => vm.UpdatableConnectors.Count == 1 && vm.InstalledConnectors.Count == 2);
     Assert.Equal(new[] { "modeler", "sketcher" }, Slugs(vm.InstalledConnectors));
     Assert.Equal("planner", vm.UpdatableConnectors[0].Slug);
     Assert.True(vm.ShowConnectorsVersionWarning);
@@ -247,7 +236,7 @@ public class ConnectorTests
     await Notified(window, "Connector for Sketcher was not removed.");
 
     await vm.GetConnectors();
-    await Until(() => vm.AvailableConnectors.Count == 3 && vm.InstalledConnectors.Count + vm.UpdatableConnectors.Count == 0);
+    await TestServer.Until(() => vm.AvailableConnectors.Count == 3 && vm.InstalledConnectors.Count + vm.UpdatableConnectors.Count == 0);
   }
 
   [AvaloniaTheory]
@@ -264,7 +253,7 @@ public class ConnectorTests
     });
     var (_, vm) = await Start(show: false, load: false);
     vm.GetCachedConnectors();
-    await Until(() => vm.InstalledConnectors.Count == i);
+    await TestServer.Until(() => vm.InstalledConnectors.Count == i);
     Assert.Equal(warning, vm.ShowConnectorsVersionWarning);
   }
 
@@ -300,10 +289,10 @@ public class ConnectorTests
       var sketcher = Get(vm, "sketcher");
 
       sketcher.DeleteCommand(sketcher.Versions.Single(v => v.VersionData.Number == "2.14.0"));
-      await Until(() => main.DialogBody is DeleteVersionDialog);
+      await TestServer.Until(() => main.DialogBody is DeleteVersionDialog);
       var dialog = (DeleteVersionDialog)main.DialogBody;
       new Action<object, Avalonia.Interactivity.RoutedEventArgs>[] { dialog.Cancel_Click, dialog.Delete_Click, dialog.DeleteAll_Click }[choice](null, null);
-      if (choice > 0) await Until(() => main.DialogBody is Dialog);
+      if (choice > 0) await TestServer.Until(() => main.DialogBody is Dialog);
       else Assert.Null(main.DialogBody);
 
       foreach (var slug in new[] { "sketcher", "planner" })

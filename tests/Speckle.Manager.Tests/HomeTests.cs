@@ -16,24 +16,13 @@ namespace Speckle.Manager.Tests;
 
 public class HomeTests
 {
-  static async Task Until(Func<bool> done, int seconds = 30)
-  {
-    var end = DateTime.Now.AddSeconds(seconds);
-    while (!done())
-    {
-      Assert.True(DateTime.Now < end, "timed out");
-      Dispatcher.UIThread.RunJobs();
-      await Task.Delay(50);
-    }
-  }
-
   // Starts the window as App does and waits for the refresh that MainViewModel's timer starts.
   static async Task<(MainWindow, HomeViewModel)> Start(MainWindow window = null)
   {
     window ??= new MainWindow { DataContext = new MainViewModel() };
     window.Show();
     var home = HomeViewModel.Instance;
-    await Until(() => !home.ShowFullScreenProgress && !home.IsRefreshing);
+    await TestServer.Until(() => !home.ShowFullScreenProgress && !home.IsRefreshing);
     return (window, home);
   }
 
@@ -51,7 +40,7 @@ public class HomeTests
   {
     TestServer.Reset();
     var (window, home) = await Start();
-    await Until(() => home.Posts?.Count == 5);
+    await TestServer.Until(() => home.Posts?.Count == 5);
 
     Assert.False(home.IsOffline);
     Assert.True(home.Connectors.Connectors.Count > 0);
@@ -65,7 +54,7 @@ public class HomeTests
     Dispatcher.UIThread.RunJobs();
     Assert.False(refresh.IsEnabled);
     Assert.False(home.ShowFullScreenProgress);
-    await Until(() => !home.IsRefreshing);
+    await TestServer.Until(() => !home.IsRefreshing);
     Assert.True(refresh.IsEnabled);
   }
 
@@ -84,12 +73,12 @@ public class HomeTests
     {
       var (window, home) = await Start();
       home.SelectedTab = 0;
-      await Until(() => Find<ListBox>(window)?.ItemCount == 5);
+      await TestServer.Until(() => Find<ListBox>(window)?.ItemCount == 5);
 
       var list = Find<ListBox>(window);
       Assert.True(Shows(list, "Sketcher 2.14 is out"));
       list.SelectedIndex = 1;
-      await Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
+      await TestServer.Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
       Assert.Equal("https://blog.example/getting-started-with-modeler/?utm_source=manager", File.ReadAllText(opened).Trim());
     }
     finally
@@ -108,7 +97,7 @@ public class HomeTests
       var (window, home) = await Start();
       Assert.True(home.IsOffline);
       Assert.Null(home.Posts);
-      await Until(() => Shows(window, "Could not reach the internet"));
+      await TestServer.Until(() => Shows(window, "Could not reach the internet"));
       Assert.True(Shows(window, "You are offline"));
     }
     finally
@@ -129,7 +118,7 @@ public class HomeTests
     else File.WriteAllText(posts, answer);
 
     var (window, home) = await Start();
-    await Until(() => Shows(window, "Could not get the blog posts"));
+    await TestServer.Until(() => Shows(window, "Could not get the blog posts"));
     Assert.Equal("Cached", Assert.Single(home.Posts).title);
     Assert.Equal("Cached", Assert.Single(ConfigManager.Load().CachedPosts).title);
   }

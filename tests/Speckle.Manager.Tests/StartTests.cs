@@ -26,16 +26,6 @@ public class StartTests
     return desktop;
   }
 
-  internal static async Task WaitFor(Func<bool> condition, int seconds = 15)
-  {
-    for (var i = 0; i < seconds * 20 && !condition(); i++)
-    {
-      Dispatcher.UIThread.RunJobs();
-      await Task.Delay(50);
-    }
-    Assert.True(condition());
-  }
-
   [AvaloniaFact]
   public void StartsOnHomeWithTheSavedTabAndTheme()
   {
@@ -62,10 +52,10 @@ public class StartTests
     var desktop = Start("--hidden");
     var window = desktop.MainWindow!;
     window.Show();
-    await WaitFor(() => !window.IsVisible);
+    await TestServer.Until(() => !window.IsVisible);
 
     AppViewModel.Instance.ShowManagerCommand();
-    await WaitFor(() => window.IsVisible);
+    await TestServer.Until(() => window.IsVisible);
     window.Close();
     Assert.False(window.IsVisible);
 
@@ -84,7 +74,7 @@ public class StartTests
 
     await Task.Run(() => new NamedPipeService().SendMessageAndQuit(new[] { "x?add_server_account=http://127.0.0.1:8765/" }));
 
-    await WaitFor(() => AccountManager.GetAccounts().Any(a => a.serverInfo.url == "http://127.0.0.1:8765"));
+    await TestServer.Until(() => AccountManager.GetAccounts().Any(a => a.serverInfo.url == "http://127.0.0.1:8765"));
     Assert.True(window.IsVisible);
     Assert.Equal(2, HomeViewModel.Instance.SelectedTab);
   }

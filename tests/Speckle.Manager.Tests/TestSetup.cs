@@ -10,6 +10,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
+using Avalonia.Threading;
 using Speckle.Manager.Tests;
 using Speckle.Manager.ViewModels;
 using Xunit;
@@ -73,6 +74,18 @@ public static class TestServer
     }
     Environment.SetEnvironmentVariable("STANDIN_SERVER", Url);
     Task.Run(() => Serve(listener));
+  }
+
+  /// <summary>Runs the UI thread's jobs until the condition holds, failing after the given seconds.</summary>
+  public static async Task Until(Func<bool> condition, int seconds = 30)
+  {
+    var end = DateTime.Now.AddSeconds(seconds);
+    while (!condition())
+    {
+      Xunit.Assert.True(DateTime.Now < end, "timed out");
+      Dispatcher.UIThread.RunJobs();
+      await Task.Delay(50);
+    }
   }
 
   /// <summary>Stops the hourly refresh that a MainViewModel starts 3 s after it is made, so that it

@@ -26,7 +26,7 @@ public class UpdateTests
   {
     var home = HomeViewModel.Instance;
     home.RefreshCommand();
-    await StartTests.WaitFor(() => !home.IsRefreshing, 30);
+    await TestServer.Until(() => !home.IsRefreshing, 30);
     return home;
   }
 
@@ -44,10 +44,10 @@ public class UpdateTests
     };
 
     home.RefreshCommand();
-    await StartTests.WaitFor(() => home.FullScreenProgressText == "Closing and launching updater...");
+    await TestServer.Until(() => home.FullScreenProgressText == "Closing and launching updater...");
     Assert.True(home.ShowFullScreenProgress);
     Assert.Contains(progress, p => p > 0 && p < 100);
-    await StartTests.WaitFor(() => desktop.ShutDown);
+    await TestServer.Until(() => desktop.ShutDown);
   }
 
   [AvaloniaTheory]
@@ -80,10 +80,10 @@ public class UpdateTests
     var home = HomeViewModel.Instance;
 
     home.RefreshCommand();
-    await StartTests.WaitFor(() => home.CanCancelUpdate);
+    await TestServer.Until(() => home.CanCancelUpdate);
     home.CancelUpdate();
 
-    await StartTests.WaitFor(() => !home.IsRefreshing && !home.ShowFullScreenProgress, 30);
+    await TestServer.Until(() => !home.IsRefreshing && !home.ShowFullScreenProgress, 30);
     await Task.Delay(3500);
     Assert.False(desktop.ShutDown);
   }
