@@ -493,7 +493,7 @@ namespace Speckle.Manager.ViewModels
 
       if (File.Exists(path))
       {
-        Version = File.ReadAllText(path);
+        Version = EnsureSemVer(File.ReadAllText(path));
 
         VersionViewModel vvm = Versions.FirstOrDefault(x => EnsureSemVer(x.VersionData.Number) == Version);
         if (vvm != null) vvm.IsInstalled = true;
@@ -552,6 +552,7 @@ namespace Speckle.Manager.ViewModels
       if (_cancellationTokenSource.Token.IsCancellationRequested)
         return;
 
+      var downloadType = Installed ? "update" : "install";
       if (RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
       {
         await InstallConnectorWindows(version);
@@ -565,7 +566,7 @@ namespace Speckle.Manager.ViewModels
       if (_cancellationTokenSource.Token.IsCancellationRequested)
         return;
 
-      if (Version == version.VersionData.Number)
+      if (Version == EnsureSemVer(version.VersionData.Number))
         MainWindow.NotificationManager.Show(new NotificationViewModel()
         {
           Title = "🥳 Installation complete", Message = "Connector for " + Name + " was installed successfully!"
@@ -577,7 +578,7 @@ namespace Speckle.Manager.ViewModels
         });
 
       Analytics.TrackEvent("Connector Download",
-        new Dictionary<string, object>() { { "type", Installed ? "update" : "install" }, { "name", Slug } });
+        new Dictionary<string, object>() { { "type", downloadType }, { "name", Slug } });
     }
 
     public async void UninstallCommand()
@@ -787,7 +788,7 @@ namespace Speckle.Manager.ViewModels
             process.Start();
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            _cancellationTokenSource.Token.Register(() => process.Kill());
+            using var killRegistration = _cancellationTokenSource.Token.Register(() => process.Kill());
 
             await process.WaitForExitAsync(_cancellationTokenSource.Token);
 
@@ -911,7 +912,7 @@ namespace Speckle.Manager.ViewModels
             var start = process.Start();
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            _cancellationTokenSource.Token.Register(() => process.Kill());
+            using var killRegistration = _cancellationTokenSource.Token.Register(() => process.Kill());
 
             await process.WaitForExitAsync(_cancellationTokenSource.Token);
 
@@ -977,7 +978,7 @@ namespace Speckle.Manager.ViewModels
             process.Start();
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
-            _cancellationTokenSource.Token.Register(() => process.Kill());
+            using var killRegistration = _cancellationTokenSource.Token.Register(() => process.Kill());
 
             await process.WaitForExitAsync(_cancellationTokenSource.Token);
 
@@ -1032,7 +1033,7 @@ namespace Speckle.Manager.ViewModels
           process.Start();
           process.BeginErrorReadLine();
           process.BeginOutputReadLine();
-          _cancellationTokenSource.Token.Register(() => process.Kill());
+          using var killRegistration = _cancellationTokenSource.Token.Register(() => process.Kill());
 
           await process.WaitForExitAsync(_cancellationTokenSource.Token);
           if (process.ExitCode != 0)

@@ -44,7 +44,7 @@ public class MainViewModel : ViewModelBase, IScreen
 
     Router.ThrownExceptions.Subscribe(exception =>
     {
-      Log.Fatal("Router exception", exception);
+      Log.Fatal(exception, "Router exception");
     });
 
     Locator.CurrentMutable.Register(() => new HomeView(), typeof(ReactiveUI.IViewFor<HomeViewModel>));
