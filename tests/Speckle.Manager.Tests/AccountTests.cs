@@ -1,6 +1,6 @@
 /*
- * The accounts tab (J13 list and add, J14 remove, J15 make default, J16 upgrade and learn more,
- * J3's account link) through AccountsViewModel and its view as the app joins them, and the
+ * The accounts tab (list and add, remove, make default, upgrade and learn more, the account link
+ * of a second launch) through AccountsViewModel and its view as the app joins them, and the
  * upgrade rule it rests on.
  */
 using System.Reflection;

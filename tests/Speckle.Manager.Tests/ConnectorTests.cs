@@ -1,5 +1,5 @@
 /*
- * The connectors jobs (J6 to J12) through ConnectorsViewModel and ConnectorViewModel as the app joins
+ * The connectors tab and pages through ConnectorsViewModel and ConnectorViewModel as the app joins
  * them, against the stand-in server's sample connectors, and the rules they rest on.
  */
 using System.Reflection;

@@ -1,5 +1,5 @@
-// Home and settings: the refresh (J4), the blog posts (J5), the settings page (J17), the update
-// alert (J20), and the rules they rest on: offline, cached posts, the saved tab, the saved settings.
+// Home and settings: the refresh, the blog posts, the settings page, the update alert, and the
+// rules they rest on: offline, cached posts, the saved tab, the saved settings.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;

@@ -1,4 +1,4 @@
-// The self-update (J18) through HomeViewModel's refresh, against appcasts written into the stand-in
+// The self-update through HomeViewModel's refresh, against appcasts written into the stand-in
 // server's copy, and the rules it rests on: stable or beta, no update, the version comparison, cancel.
 using Avalonia.Headless.XUnit;
 using Speckle.Manager.Models;
