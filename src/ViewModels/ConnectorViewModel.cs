@@ -161,21 +161,21 @@ namespace Speckle.Manager.ViewModels
       get
       {
         var config = ConfigManager.Load();
-        UpdatedFilteredVersions(config.ShowPrereleases);
+        UpdateFilteredVersions(config.ShowPrereleases);
         return config.ShowPrereleases;
       }
       set
       {
-        UpdatedFilteredVersions(value);
+        UpdateFilteredVersions(value);
         var config = ConfigManager.Load();
         config.ShowPrereleases = value;
         ConfigManager.Save(config);
       }
     }
 
-    private void UpdatedFilteredVersions(bool hidePrereleases)
+    private void UpdateFilteredVersions(bool showPrereleases)
     {
-      if (hidePrereleases)
+      if (showPrereleases)
       {
         FilteredVersions = Versions;
       }
