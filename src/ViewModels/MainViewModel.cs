@@ -84,7 +84,7 @@ public class MainViewModel : ViewModelBase, IScreen
 
   #endregion
 
-  private System.Nullable<bool> _canDeleteVersions = null;
+  private bool? _canDeleteVersions;
 
   public bool CanDeleteVersions
   {

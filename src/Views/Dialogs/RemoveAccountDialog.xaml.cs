@@ -3,6 +3,7 @@
  * call the handlers below to close the dialog with a result.
  */
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using Speckle.Manager.Views.Windows.Dialogs;
 namespace Speckle.Manager.Views.Dialogs;
 public class RemoveAccountDialog : DialogUserControl
@@ -17,7 +18,7 @@ public class RemoveAccountDialog : DialogUserControl
 
     private void InitializeComponent()
     {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        AvaloniaXamlLoader.Load(this);
     }
 
     /// <summary>
