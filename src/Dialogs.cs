@@ -26,9 +26,7 @@ namespace Speckle.Manager
 
         // A failure is logged and becomes null, the same value a dialog closed without a result
         // gives.
-        dynamic? res = await d.ShowDialog<dynamic>();
-
-        return res;
+        return await d.ShowDialog<dynamic>();
       }
       catch ( Exception e )
       {

@@ -213,10 +213,9 @@ public class AccountsViewModel : ViewModelBase
         await GetAccounts();
 
         // Show the Window
-        var topLevel = Application.Current?.ApplicationLifetime;
         // The window is brought forward only under the classic desktop lifetime, and Topmost stays
         // true afterwards.
-        if (topLevel is IClassicDesktopStyleApplicationLifetime desktop)
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
           desktop.MainWindow.Activate();
           desktop.MainWindow.Show();

@@ -650,8 +650,7 @@ public class HomeViewModel : ViewModelBase, IRoutableViewModel
 
   private async void _sparkle_CloseApplication()
   {
-    var mgr = Avalonia.Application.Current?.ApplicationLifetime;
-    if (mgr is IClassicDesktopStyleApplicationLifetime desktop)
+    if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
     {
       await Task.Delay(3000);
       if (_cancelUpdate) return;

@@ -46,7 +46,7 @@ namespace Speckle.Manager.Views.Dialogs
       // .NET 6 would try to run the URL as an executable file.
       Process.Start(new ProcessStartInfo
       {
-        FileName = "https://product.example/blog/the-new-way-to-collaborate-in-aec/#faqs",
+        FileName = AccountUpgradeUtils.LearnMoreUrl,
         UseShellExecute = true
       });
     }
