@@ -17,7 +17,7 @@ namespace Speckle.Manager.Models;
 
 public static class AccountUpgradeUtils
 {
-  // The page that UpgradeAccountDialog's Learn More opens.
+  // The page that Learn more opens, in the accounts list and in UpgradeAccountDialog.
   public const string LearnMoreUrl = "https://product.example/blog/the-new-way-to-collaborate-in-aec/#faqs";
 
   public static void FlagAccountsAsUpgradableAndDeletable(List<AccountViewModel> accounts)
@@ -68,6 +68,8 @@ public static class AccountUpgradeUtils
   public static void LearnMoreAboutUpgradeCommand()
   {
     TrackUpgradeEvent("learn-more");
+    // UseShellExecute lets the operating system open the URL in the default browser; without it,
+    // .NET 6 would try to run the URL as an executable file.
     Process.Start(new ProcessStartInfo { FileName = LearnMoreUrl, UseShellExecute = true });
   }
 

@@ -40,15 +40,7 @@ namespace Speckle.Manager.Views.Dialogs
     
     public void Close_Info(object sender, RoutedEventArgs e)
     {
-      AccountUpgradeUtils.TrackUpgradeEvent("learn-more");
-      
-      // UseShellExecute lets the operating system open the URL in the default browser; without it,
-      // .NET 6 would try to run the URL as an executable file.
-      Process.Start(new ProcessStartInfo
-      {
-        FileName = AccountUpgradeUtils.LearnMoreUrl,
-        UseShellExecute = true
-      });
+      AccountUpgradeUtils.LearnMoreAboutUpgradeCommand();
     }
   }
 }
